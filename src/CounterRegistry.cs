@@ -1,0 +1,4 @@
+internal class CounterRegistry
+{
+    internal static System.Collections.Generic.Dictionary<string, int> Counts;
+}
