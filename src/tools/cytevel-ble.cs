@@ -92,6 +92,7 @@ internal static class CyteVelBle {
         var meshtastic = new HashSet<ulong>();
         var names = new Dictionary<ulong, string>();
         var rssi = new Dictionary<ulong, short>();
+        var logged = new HashSet<ulong>();
         w.Received += (watcher, a) => {
             lock (seen) {                                   // Received is delivered on a thread-pool thread
                 ulong addr = a.BluetoothAddress;
@@ -101,7 +102,7 @@ internal static class CyteVelBle {
                 string name = a.Advertisement.LocalName;   // scan responses can arrive seconds late
                 if (!string.IsNullOrEmpty(name)) names[addr] = name;
                 rssi[addr] = a.RawSignalStrengthInDBm;
-                if (all && seen.Add(addr))
+                if (all && logged.Add(addr))
                     Say("log seen " + Addr(addr) + " " + a.RawSignalStrengthInDBm + " " + Clean(name)
                         + " [" + string.Join(",", a.Advertisement.ServiceUuids) + "]");
                 if (meshtastic.Contains(addr) && names.ContainsKey(addr) && seen.Add(addr))
