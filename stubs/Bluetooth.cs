@@ -13,7 +13,7 @@ using Windows.Storage.Streams;
 
 namespace Windows.Devices.Bluetooth
 {
-    public enum BluetoothCacheMode { Cached, Uncached }
+    public enum BluetoothCacheMode { Uncached }
     public enum BluetoothConnectionStatus { Disconnected, Connected }
 
     public sealed class BluetoothDeviceId
@@ -58,9 +58,10 @@ namespace Windows.Devices.Bluetooth
         public IAsyncOperation<GattDeviceServicesResult> GetGattServicesForUuidAsync(Guid uuid, BluetoothCacheMode mode)
         {
             return AsyncOperation.Run(() => {
+                var status = radio.Status;
                 var found = new List<GattDeviceService>();
-                if (radio.Up && radio.Meshtastic && uuid == Radio.Service) found.Add(new GattDeviceService(radio));
-                return new GattDeviceServicesResult { Status = radio.Status, Services = found };
+                if (status == GattCommunicationStatus.Success && radio.Meshtastic && uuid == Radio.Service) found.Add(new GattDeviceService(radio));
+                return new GattDeviceServicesResult { Status = status, Services = found };
             });
         }
 
@@ -136,7 +137,7 @@ namespace Windows.Devices.Bluetooth.Advertisement
 namespace Windows.Devices.Bluetooth.GenericAttributeProfile
 {
     public enum GattCommunicationStatus { Success, Unreachable, ProtocolError, AccessDenied }
-    public enum GattWriteOption { WriteWithResponse, WriteWithoutResponse }
+    public enum GattWriteOption { WriteWithResponse }
     public enum GattClientCharacteristicConfigurationDescriptorValue { None, Notify }
 
     public sealed class GattDeviceServicesResult
@@ -241,7 +242,7 @@ namespace Windows.Devices.Bluetooth.GenericAttributeProfile
 namespace Windows.Devices.Enumeration
 {
     [Flags]
-    public enum DevicePairingKinds { None = 0, ConfirmOnly = 1, DisplayPin = 2, ProvidePin = 4, ConfirmPinMatch = 8 }
+    public enum DevicePairingKinds { ConfirmOnly = 1, DisplayPin = 2, ProvidePin = 4, ConfirmPinMatch = 8 }
     public enum DevicePairingProtectionLevel { Default }
     public enum DevicePairingResultStatus
     {

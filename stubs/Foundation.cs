@@ -7,7 +7,7 @@ using System.Threading.Tasks;
 
 namespace Windows.Foundation
 {
-    public enum AsyncStatus { Started, Completed, Canceled, Error }
+    public enum AsyncStatus { Completed, Canceled, Error }
 
     public delegate void AsyncOperationCompletedHandler<T>(IAsyncOperation<T> asyncInfo, AsyncStatus asyncStatus);
     public delegate void TypedEventHandler<TSender, TResult>(TSender sender, TResult args);
