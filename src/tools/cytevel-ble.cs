@@ -97,7 +97,7 @@ internal static class CyteVelBle {
             lock (seen) {                                   // Received is delivered on a thread-pool thread
                 ulong addr = a.BluetoothAddress;
                 bool advertisesUs = false;
-                foreach (var u in a.Advertisement.ServiceUuids) if (u == Service) advertisesUs = true;
+                foreach (var u in a.Advertisement.ServiceUuids) if (u == ServiceId) advertisesUs = true;
                 if (advertisesUs) meshtastic.Add(addr);
                 string name = a.Advertisement.LocalName;   // scan responses can arrive seconds late
                 if (!string.IsNullOrEmpty(name)) names[addr] = name;
@@ -186,7 +186,7 @@ internal static class CyteVelBle {
         session.MaintainConnection = true;     // keep the radio up while dialogs and idle keep us waiting
         GattDeviceServicesResult svcs = null;
         for (int attempt = 0; attempt < 3; attempt++) {
-            svcs = await Done(device.GetGattServicesForUuidAsync(Service, BluetoothCacheMode.Uncached));
+            svcs = await Done(device.GetGattServicesForUuidAsync(ServiceId, BluetoothCacheMode.Uncached));
             if (svcs.Status == GattCommunicationStatus.Success && svcs.Services.Count > 0) break;
             await Task.Delay(1500);
         }
@@ -422,7 +422,7 @@ internal static class CyteVelBle {
         return sb.ToString().Trim();
     }
 
-    private static readonly Guid Service = new Guid("6ba1b218-15a8-461f-9fa8-5dcae273eafd");
+    private static readonly Guid ServiceId = new Guid("6ba1b218-15a8-461f-9fa8-5dcae273eafd");
     private static readonly Guid ToRadioId = new Guid("f75c76d2-129e-4dad-a1dd-7866124401e7");
     private static readonly Guid FromRadioId = new Guid("2c55e69e-4993-11ed-b878-0242ac120002");
     private static readonly Guid FromNumId = new Guid("ed9da18c-a800-4f66-a670-aa7547e34453");
