@@ -200,13 +200,13 @@ internal static class CyteVelBle {
             return;
         }
         service = svcs.Services[0];
-        var props = await Done(service.GetCharacteristicsAsync(BluetoothCacheMode.Uncached));
-        if (props.Status != GattCommunicationStatus.Success) {
-            Say("failed Couldn't read the radio's Bluetooth layout (" + props.Status + ")");
+        var chars = await Done(service.GetCharacteristicsAsync(BluetoothCacheMode.Uncached));
+        if (chars.Status != GattCommunicationStatus.Success) {
+            Say("failed Couldn't read the radio's Bluetooth layout (" + chars.Status + ")");
             Disconnect(null);
             return;
         }
-        foreach (var c in props.Characteristics) {
+        foreach (var c in chars.Characteristics) {
             if (c.Uuid == ToRadioId) toRadio = c;
             else if (c.Uuid == FromRadioId) fromRadio = c;
             else if (c.Uuid == FromNumId) fromNum = c;
